@@ -47,6 +47,8 @@ static class LauncherUpdater
         Directory.CreateDirectory(directory);
         string updater = Path.Combine(directory, "updater.exe");
         File.Copy(executable, updater);
+        // The helper reads the release key from its own config, so it gets the launcher's.
+        File.Copy(executable + ".config", updater + ".config");
         File.WriteAllBytes(Path.Combine(directory, "payload.exe"), bytes);
         File.WriteAllText(Path.Combine(directory, "manifest.json"),
             new JavaScriptSerializer().Serialize(envelope));
@@ -184,7 +186,7 @@ static class LauncherUpdater
                 if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) continue;
                 // Folders written within the last day are left in place.
                 if (Directory.GetLastWriteTimeUtc(directory) > DateTime.UtcNow.AddDays(-1)) continue;
-                foreach (string name in new[] { "updater.exe", "payload.exe", "manifest.json" })
+                foreach (string name in new[] { "updater.exe", "updater.exe.config", "payload.exe", "manifest.json" })
                     TryDelete(Path.Combine(directory, name));
                 // The non-recursive delete fails while other files remain, and that failure is
                 // ignored.

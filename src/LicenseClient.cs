@@ -71,7 +71,9 @@ sealed class LicenseClient : IDisposable
         // Unlike TrySave, this call lets a write or DPAPI failure escape the constructor.
         if (saved == null) Save();
         Message = string.IsNullOrEmpty(LicenseConfiguration.BaseUrl) ? "Сервер лицензий не настроен для этой сборки" : "Введи ключ доступа";
+        Microsoft.Win32.SystemEvents.PowerModeChanged += PowerModeChanged;
     }
+    void PowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e) { if (e.Mode == Microsoft.Win32.PowerModes.Suspend) Suspend(); }
     internal string DeviceId { get; private set; }
     internal string Hwid { get; private set; }
     internal string Message { get; private set; }
@@ -337,5 +339,5 @@ sealed class LicenseClient : IDisposable
     /// The key is only disposed here when idle. Otherwise the running request's finally block does
     /// it.
     /// </summary>
-    public void Dispose() { lock (gate) { if (disposed) return; disposed = true; epoch++; policy.Clear(); if (!busy) device.Dispose(); } stop.Cancel(); }
+    public void Dispose() { lock (gate) { if (disposed) return; disposed = true; epoch++; policy.Clear(); if (!busy) device.Dispose(); } Microsoft.Win32.SystemEvents.PowerModeChanged -= PowerModeChanged; stop.Cancel(); }
 }
