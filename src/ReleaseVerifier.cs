@@ -25,8 +25,7 @@ static class ReleaseVerifier
     }
     internal static void Check(ReleaseManifest manifest, byte[] bytes)
     {
-        using (var sha = SHA256.Create())
-            if (bytes.LongLength != manifest.size || Convert.ToBase64String(sha.ComputeHash(bytes)) != manifest.sha256) throw new InvalidOperationException("Файл сборки повреждён. Повторите загрузку.");
+        using (var sha = SHA256.Create()) Match(manifest, bytes.LongLength, sha.ComputeHash(bytes));
     }
     /// <summary>
     /// Writers are denied while the stream is open, so the checked file is the one that runs.
@@ -36,11 +35,14 @@ static class ReleaseVerifier
         var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         try
         {
-            using (var sha = SHA256.Create())
-                if (stream.Length != manifest.size || Convert.ToBase64String(sha.ComputeHash(stream)) != manifest.sha256) throw new InvalidOperationException("Файл сборки повреждён. Повторите загрузку.");
+            using (var sha = SHA256.Create()) Match(manifest, stream.Length, sha.ComputeHash(stream));
             stream.Position = 0;
             return stream;
         }
         catch { stream.Dispose(); throw; }
+    }
+    static void Match(ReleaseManifest manifest, long length, byte[] digest)
+    {
+        if (length != manifest.size || Convert.ToBase64String(digest) != manifest.sha256) throw new InvalidOperationException("Файл сборки повреждён. Повторите загрузку.");
     }
 }

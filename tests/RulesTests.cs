@@ -11,7 +11,7 @@ public sealed class RulesTests
 {
     static readonly byte[] Uuid = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
 
-    static byte[] System(byte[] uuid) { return new byte[] { 1, 0x19, 0, 0 }.Concat(new byte[4]).Concat(uuid).Concat(new byte[] { 0, 0, 0 }).ToArray(); }
+    static byte[] SystemInfo(byte[] uuid) { return new byte[] { 1, 0x19, 0, 0 }.Concat(new byte[4]).Concat(uuid).Concat(new byte[] { 0, 0, 0 }).ToArray(); }
     static byte[] Board(string serial) { return new byte[] { 2, 8, 0, 0, 1, 2, 0, 3 }.Concat(Encoding.ASCII.GetBytes("Maker\0Board\0" + serial + "\0\0")).ToArray(); }
     static byte[] Table(params byte[][] structures)
     {
@@ -23,17 +23,17 @@ public sealed class RulesTests
     public void SmbiosPrefersTheUuidAndSkipsPlaceholders()
     {
         var signals = new Dictionary<string, string[]>();
-        string both = HardwareId.FromSmbios(Table(System(Uuid), Board("MB-1234567")), signals);
+        string both = HardwareId.FromSmbios(Table(SystemInfo(Uuid), Board("MB-1234567")), signals);
         Assert.Matches("^[0-9a-f]{64}$", both);
-        Assert.Equal(HardwareId.FromSmbios(Table(System(Uuid))), both);
+        Assert.Equal(HardwareId.FromSmbios(Table(SystemInfo(Uuid))), both);
         Assert.Equal(new[] { "board", "uuid" }, signals.Keys.OrderBy(k => k));
         string board = HardwareId.FromSmbios(Table(Board("MB-1234567")));
         Assert.NotNull(board);
         Assert.NotEqual(both, board);
-        Assert.Equal(board, HardwareId.FromSmbios(Table(System(new byte[16]), Board("MB-1234567"))));
+        Assert.Equal(board, HardwareId.FromSmbios(Table(SystemInfo(new byte[16]), Board("MB-1234567"))));
         Assert.Null(HardwareId.FromSmbios(Table(Board("To Be Filled By O.E.M."))));
         Assert.Null(HardwareId.FromSmbios(Table(Board("0000-0000"))));
-        byte[] overrun = Table(System(Uuid));
+        byte[] overrun = Table(SystemInfo(Uuid));
         overrun[4]++;
         Assert.Null(HardwareId.FromSmbios(overrun));
     }
