@@ -29,6 +29,7 @@ internal sealed class WaystoneEmblem : Grid {
     private readonly StreamGeometry[] orbitTracks = new StreamGeometry[6];
     private Window owner;
     private bool subscribed;
+    private bool frozen;
     /// <summary>
     /// Starts negative so the first Rendering callback always draws.
     /// </summary>
@@ -326,7 +327,7 @@ internal sealed class WaystoneEmblem : Grid {
     }
 
     private void RefreshMotion() {
-        if (IsLoaded && IsVisible && owner != null && owner.WindowState != WindowState.Minimized
+        if (!frozen && IsLoaded && IsVisible && owner != null && owner.WindowState != WindowState.Minimized
             && SystemParameters.ClientAreaAnimation) {
             // Guards against adding RenderFrame to the static Rendering event twice.
             if (!subscribed) {
@@ -348,9 +349,10 @@ internal sealed class WaystoneEmblem : Grid {
     }
 
     /// <summary>
-    /// Stops first so the next rendered frame cannot overwrite the fixed pose.
+    /// Stops motion and keeps it stopped, so no later restore, visibility or preference change lets
+    /// a rendered frame overwrite the fixed pose.
     /// </summary>
-    internal void FreezePose(double value) { Stop(); SetPose(value); }
+    internal void FreezePose(double value) { frozen = true; Stop(); SetPose(value); }
 
     internal void Export(string path) {
         using (StreamWriter sw = new StreamWriter(path)) {
