@@ -1,15 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Resources;
-using System.Security.Cryptography;
-using System.Windows.Threading;
 
 internal static class DownloadProgram {
   [STAThread]

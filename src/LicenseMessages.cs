@@ -1,5 +1,3 @@
-using System.Web.Script.Serialization;
-
 /// <summary>
 /// JavaScriptSerializer maps fields by name, so these property names must match the server's JSON.
 /// </summary>
