@@ -34,11 +34,10 @@ internal sealed class DownloadBackend : ILauncherBackend, IDisposable
 
     public async Task Install(Action<LauncherStage> stage)
     {
-        ReleaseResponse response = null;
         stage(LauncherStage.Connecting);
         if (!LicenseConfiguration.LocalDevelopment)
         {
-            ReleaseResponse launcher = await Task.Run(new Func<ReleaseResponse>(FetchLauncherRelease));
+            ReleaseResponse launcher = await Task.Run(FetchLauncherRelease);
             ReleaseManifest launcherManifest = ReleaseVerifier.Read(
                 launcher.manifest,
                 LicenseConfiguration.ReleasePublicKey,
@@ -61,7 +60,7 @@ internal sealed class DownloadBackend : ILauncherBackend, IDisposable
                 throw new LauncherRestartException();
             }
         }
-        response = await Task.Run(new Func<ReleaseResponse>(FetchRelease));
+        ReleaseResponse response = await Task.Run(FetchRelease);
         ReleaseManifest manifest = ReleaseVerifier.Read(
             response.manifest,
             LicenseConfiguration.ReleasePublicKey,
@@ -124,31 +123,29 @@ internal sealed class DownloadBackend : ILauncherBackend, IDisposable
 
     public async Task Launch()
     {
-        await Task.Run(new Action(StartNavigator));
+        await Task.Run(StartNavigator);
     }
 
     public void Dispose() { license.Dispose(); }
 
     ReleaseResponse FetchLauncherRelease()
     {
-        JavaScriptSerializer serializer = new JavaScriptSerializer();
-        return serializer.Deserialize<ReleaseResponse>(Encoding.UTF8.GetString(
+        return new JavaScriptSerializer().Deserialize<ReleaseResponse>(Encoding.UTF8.GetString(
             license.AuthorizedPost("/api/launcher-release", null, 24 * 1024)));
     }
 
     ReleaseResponse FetchRelease()
     {
-        JavaScriptSerializer serializer = new JavaScriptSerializer();
-        return serializer.Deserialize<ReleaseResponse>(Encoding.UTF8.GetString(
+        return new JavaScriptSerializer().Deserialize<ReleaseResponse>(Encoding.UTF8.GetString(
             license.AuthorizedPost("/api/release", null, 24 * 1024)));
     }
 
     void StartNavigator()
     {
-        System.Threading.Mutex singleInstance = null;
+        System.Threading.Mutex singleInstance;
         if (System.Threading.Mutex.TryOpenExisting("Local\\PoE2Navigator.Desktop", out singleInstance))
         {
-            using (System.Threading.Mutex ownedMutex = singleInstance)
+            using (singleInstance)
             {
                 bool owned = false;
                 try
@@ -162,7 +159,7 @@ internal sealed class DownloadBackend : ILauncherBackend, IDisposable
             }
         }
         if (!license.Allowed) throw new InvalidOperationException(license.Status);
-        using (FileStream verified = ReleaseVerifier.OpenVerified(Path.Combine(install, "PoE2Radar.exe"), installedManifest))
+        using (ReleaseVerifier.OpenVerified(Path.Combine(install, "PoE2Radar.exe"), installedManifest))
         {
             license.TransferTo(delegate
             {

@@ -133,7 +133,7 @@ static class LauncherUpdater
                     try
                     {
                         System.Threading.Tasks.Task<int> signal = System.Threading.Tasks.Task.Run(
-                            new Func<int>(ready.ReadByte));
+                            ready.ReadByte);
                         Stopwatch timer = Stopwatch.StartNew();
                         // Waits until the signal arrives, the child exits or 45 seconds pass,
                         // whichever comes first.
